@@ -1,0 +1,3 @@
+namespace ObriTix.Services;
+
+public sealed record HubRelease(Version Version, string Text, string PageUrl);

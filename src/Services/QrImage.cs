@@ -1,0 +1,26 @@
+using Avalonia;
+using Avalonia.Media.Imaging;
+using QRCoder;
+
+namespace ObriTix.Services;
+
+/// <summary>One place that draws a QR code as a picture, so its size and quiet zone stay
+/// identical everywhere it is used (the library codes and the pairing code).</summary>
+public static class QrImage
+{
+    /// <summary>The PNG bytes of the code.</summary>
+    public static byte[] Png(string text, int pixelsPerModule = 8)
+    {
+        using var gen = new QRCoder.QRCodeGenerator();
+        using var data = gen.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M);
+        var png = new PngByteQRCode(data);
+        return png.GetGraphic(pixelsPerModule);
+    }
+
+    public static Bitmap Bitmap(string text, int pixelsPerModule = 8)
+    {
+        var bytes = Png(text, pixelsPerModule);
+        using var stream = new MemoryStream(bytes);
+        return new Bitmap(stream);
+    }
+}

@@ -1,0 +1,3 @@
+using Avalonia.Controls;
+namespace ObriTix.Views;
+public partial class DevicesPage : UserControl { public DevicesPage() => InitializeComponent(); }
