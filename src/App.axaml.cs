@@ -63,7 +63,7 @@ public partial class App : Application
         var window = _window = new MainWindow();
         var ui = new WindowUi(window);
         window.DataContext = new MainVm(services, ui,
-            dispatch: a => Dispatcher.UIThread.Post(a),
+            post: a => Dispatcher.UIThread.Post(a),
             applyTheme: id => { _themeId = id; ThemeApplier.Apply(this, id); },
             systemDark: ThemeApplier.SystemIsDark(this));
 

@@ -74,3 +74,6 @@ public static class LibraryCatalog
         }
     }
 }
+
+/// <summary>One app of the library: its store links and detail page, each <c>null</c> until it is out.</summary>
+public sealed record LibraryApp(string Id, string? Ios, string? Android, string? Detail);

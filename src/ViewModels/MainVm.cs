@@ -111,7 +111,7 @@ public sealed partial class MainVm : ObservableObject
         if (_release is { } r) UpdateText = Loc.T("Update.Banner", r.Text, UpdateCheck.Current().ToString(3));
     }
 
-    [RelayCommand] void OpenUpdate() => _ui.OpenUrl(_release?.PageUrl ?? HubServices.SiteOrigin.AbsoluteUri);
+    [RelayCommand] void OpenUpdate() => _ui.OpenUrl(_release?.DetailUrl ?? HubServices.SiteOrigin.AbsoluteUri);
 
     void RefreshTexts()
     {

@@ -1,3 +1,0 @@
-namespace ObriTix.Services;
-
-public sealed record HubRelease(Version Version, string Text, string PageUrl);
