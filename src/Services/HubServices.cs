@@ -3,7 +3,8 @@ using LorreRa.Core.Server;
 
 namespace ObriTix.Services;
 
-// SKELETON: to be written.
+/// <summary>What the window and the hub share: the data folder, settings, log, and the hub
+/// itself once it listens.</summary>
 public sealed class HubServices : IAsyncDisposable
 {
     readonly Action<Action> _post;
@@ -26,9 +27,19 @@ public sealed class HubServices : IAsyncDisposable
 
     public void Post(Action action) => _post(action);
 
-    public bool Start(bool lan, int port) => false;
+    /// <summary>lan: every interface, for the phones; else loopback only. False when the port is taken.</summary>
+    public bool Start(bool lan, int port)
+    {
+        var host = new HubHost(DataFolder, Settings, Approver, Log, LibraryCatalog.Ids, lan, port);
+        if (!host.Start()) return false;
+        Host = host;
+        return true;
+    }
 
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public async ValueTask DisposeAsync()
+    {
+        if (Host is { } host) await host.StopAsync();
+    }
 
     /// <summary>The download site: OBRITIX_SITE when set, else the public site.</summary>
     public static Uri SiteOrigin =>

@@ -1,0 +1,305 @@
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using LorreRa.Core.Share;
+
+namespace LorreRa.Core.Server;
+
+/// <summary>A paired device's open <c>/session</c> WebSocket.</summary>
+public sealed class HubSession(string deviceId, WebSocket socket)
+{
+    readonly SemaphoreSlim _send = new(1, 1);
+
+    public string DeviceId { get; } = deviceId;
+    internal WebSocket Socket { get; } = socket;
+
+    // A WebSocket takes one send at a time; a share broadcast can meet the hello.
+    internal async Task SendAsync(JsonObject message)
+    {
+        await _send.WaitAsync();
+        try { await Socket.SendAsync(Encoding.UTF8.GetBytes(message.ToJsonString()), WebSocketMessageType.Text, true, default); }
+        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException) { }
+        finally { _send.Release(); }
+    }
+}
+
+/// <summary>The hub's HTTP API on the framework's own HttpListener (see README for the routes).</summary>
+public sealed class HubServer
+{
+    static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+
+    readonly HubHost _host;
+    readonly HttpListener _listener = new();
+    readonly CancellationTokenSource _stop = new();
+    readonly List<HubSession> _sessions = [];
+
+    internal HubServer(HubHost host, bool lan, int port)
+    {
+        _host = host;
+        // "+" listens on every interface, for the phones; loopback only for this PC.
+        _listener.Prefixes.Add(lan ? $"http://+:{port}/" : $"http://127.0.0.1:{port}/");
+    }
+
+    public IReadOnlyList<HubSession> Sessions { get { lock (_sessions) return _sessions.ToList(); } }
+
+    public event EventHandler? SessionsChanged;
+
+    internal bool Start()
+    {
+        try { _listener.Start(); }
+        catch (Exception ex) when (ex is HttpListenerException or System.Net.Sockets.SocketException)
+        {
+            _host.Log.Write($"cannot listen: {ex.Message}");
+            return false;
+        }
+        _ = AcceptLoopAsync();
+        return true;
+    }
+
+    internal async Task StopAsync()
+    {
+        _stop.Cancel();
+        foreach (var s in Sessions) await CloseAsync(s);
+        _listener.Close();
+    }
+
+    async Task AcceptLoopAsync()
+    {
+        while (!_stop.IsCancellationRequested)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
+            _ = Task.Run(() => HandleAsync(ctx));
+        }
+    }
+
+    async Task HandleAsync(HttpListenerContext ctx)
+    {
+        try
+        {
+            await RouteAsync(ctx);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _host.Log.Write($"{ctx.Request.HttpMethod} {ctx.Request.Url?.AbsolutePath}: {ex.GetType().Name}: {ex.Message}");
+            try { ctx.Response.StatusCode = 500; } catch (InvalidOperationException) { /* headers already sent */ }
+        }
+        finally
+        {
+            try { ctx.Response.Close(); } catch (Exception ex) when (ex is ObjectDisposedException or HttpListenerException or InvalidOperationException) { }
+        }
+    }
+
+    async Task RouteAsync(HttpListenerContext ctx)
+    {
+        var request = ctx.Request;
+        var parts = request.Url!.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
+            .Select(Uri.UnescapeDataString).ToArray();
+        var method = request.HttpMethod;
+
+        if (method == "POST" && parts is ["pair"]) { await PairAsync(ctx); return; }
+
+        var auth = request.Headers["Authorization"];
+        var device = auth is not null && auth.StartsWith("Bearer ", StringComparison.Ordinal)
+            ? _host.Devices.FindByToken(auth["Bearer ".Length..].Trim()) : null;
+        if (device is null) { ctx.Response.StatusCode = 401; return; }
+
+        switch (parts)
+        {
+            case ["session"]:
+                await SessionAsync(ctx, device);
+                return;
+            case ["share", ..] when !_host.Allows(device, "share"):
+            case ["files", ..] when !_host.Allows(device, "files.read"):
+                ctx.Response.StatusCode = 403;
+                return;
+            case ["share", ..]:
+                await ShareAsync(ctx, device, method, parts);
+                return;
+            case ["files", ..]:
+                await FilesAsync(ctx, method, parts);
+                return;
+            default:
+                ctx.Response.StatusCode = 404;
+                return;
+        }
+    }
+
+    async Task PairAsync(HttpListenerContext ctx)
+    {
+        var body = await ReadJsonAsync(ctx);
+        var name = Text(body?["name"])?.Trim();
+        var kind = Text(body?["kind"]);
+        var token = Text(body?["token"]);
+        var code = Text(body?["code"]);
+        if (string.IsNullOrEmpty(name) || kind is null || !_host.Kinds.Contains(kind)
+            || (token is null && string.IsNullOrWhiteSpace(code)))
+        {
+            ctx.Response.StatusCode = 400;
+            return;
+        }
+        // Only what is a feature can be granted; anything else a phone asks for is dropped.
+        var scopes = (body?["scopes"] as JsonArray ?? []).Select(Text).OfType<string>()
+            .Where(HubFeatures.All.Contains).Distinct().ToList();
+
+        bool allowed;
+        if (token is not null)
+            allowed = _host.TryUseTicket(token);
+        else
+        {
+            // Nobody answering within the QR's lifetime is a no, not a hung request.
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
+            wait.CancelAfter(HubHost.TicketLifetime);
+            try { allowed = await _host.Approver.ApproveAsync(new PairingRequest(name, code!, scopes), wait.Token); }
+            catch (OperationCanceledException) { allowed = false; }
+        }
+        if (!allowed) { ctx.Response.StatusCode = 403; return; }
+
+        var (device, deviceToken) = _host.Devices.Add(name, kind, scopes);
+        if (token is not null) _host.OnPairedByTicket(device);
+        await WriteJsonAsync(ctx, new JsonObject { ["id"] = device.Id, ["token"] = deviceToken });
+    }
+
+    async Task SessionAsync(HttpListenerContext ctx, PairedDevice device)
+    {
+        if (!ctx.Request.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        var session = new HubSession(device.Id, socket);
+        lock (_sessions) _sessions.Add(session);
+        _host.Devices.Seen(device.Id);
+        SessionsChanged?.Invoke(this, EventArgs.Empty);
+        try
+        {
+            await session.SendAsync(new JsonObject { ["type"] = "hello", ["info"] = _host.InfoFor(device) });
+            var buffer = new byte[4096];
+            while (socket.State == WebSocketState.Open)
+            {
+                var got = await socket.ReceiveAsync(buffer, _stop.Token);
+                if (got.MessageType == WebSocketMessageType.Close) break;
+            }
+        }
+        catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { }
+        finally
+        {
+            lock (_sessions) _sessions.Remove(session);
+            _host.Devices.Seen(device.Id);
+            await CloseAsync(session);
+            SessionsChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    async Task ShareAsync(HttpListenerContext ctx, PairedDevice device, string method, string[] parts)
+    {
+        var share = _host.Share;
+        switch (method, parts)
+        {
+            case ("GET", ["share"]):
+                await WriteJsonAsync(ctx, JsonSerializer.SerializeToNode(share.History, Web));
+                return;
+            case ("POST", ["share"]):
+                var message = share.PostFromPhone(device.Name, Text((await ReadJsonAsync(ctx))?["text"]) ?? "");
+                if (message is null) ctx.Response.StatusCode = 400;
+                else await WriteJsonAsync(ctx, JsonSerializer.SerializeToNode(message, Web));
+                return;
+            case ("POST", ["share", "file"]):
+                var name = ctx.Request.QueryString["name"];
+                if (string.IsNullOrWhiteSpace(name)) { ctx.Response.StatusCode = 400; return; }
+                var received = await share.ReceiveFileAsync(device.Name, name, ctx.Request.InputStream,
+                    ctx.Request.ContentLength64, _stop.Token);
+                await WriteJsonAsync(ctx, JsonSerializer.SerializeToNode(received, Web));
+                return;
+            case ("GET", ["share", "file", var id]):
+                var path = share.GetStoredPath(id);
+                if (path is null || !File.Exists(path)) { ctx.Response.StatusCode = 404; return; }
+                await using (var file = File.OpenRead(path))
+                {
+                    ctx.Response.ContentType = "application/octet-stream";
+                    ctx.Response.ContentLength64 = file.Length;
+                    await _host.Files.CopyAsync(file, ctx.Response.OutputStream, Path.GetFileName(path),
+                        TransferDirection.Send, file.Length, _stop.Token);
+                }
+                return;
+            case ("DELETE", ["share", var id]):
+                ctx.Response.StatusCode = share.Delete(id) ? 200 : 404;
+                return;
+            default:
+                ctx.Response.StatusCode = 404;
+                return;
+        }
+    }
+
+    // Read only: nothing under /files ever writes.
+    async Task FilesAsync(HttpListenerContext ctx, string method, string[] parts)
+    {
+        if (method != "GET") { ctx.Response.StatusCode = 405; return; }
+        if (parts is ["files"])
+        {
+            await WriteJsonAsync(ctx, new JsonArray(_host.Folders.All
+                .Select(f => (JsonNode?)new JsonObject { ["id"] = f.Id, ["name"] = f.Name }).ToArray()));
+            return;
+        }
+        var full = _host.Folders.Resolve(parts[1], string.Join('/', parts.Skip(2)));
+        if (full is null) { ctx.Response.StatusCode = 403; return; }
+        if (Directory.Exists(full))
+        {
+            var entries = new DirectoryInfo(full).EnumerateFileSystemInfos().Select(e => (JsonNode?)new JsonObject
+            {
+                ["name"] = e.Name,
+                ["dir"] = e is DirectoryInfo,
+                ["size"] = e is FileInfo f ? f.Length : null,
+            });
+            await WriteJsonAsync(ctx, new JsonArray(entries.ToArray()));
+        }
+        else if (File.Exists(full))
+        {
+            await using var file = File.OpenRead(full);
+            ctx.Response.ContentType = "application/octet-stream";
+            ctx.Response.ContentLength64 = file.Length;
+            await file.CopyToAsync(ctx.Response.OutputStream, _stop.Token);
+        }
+        else ctx.Response.StatusCode = 404;
+    }
+
+    internal async Task BroadcastAsync(JsonObject message, string scope)
+    {
+        foreach (var session in Sessions)
+            if (_host.Devices.All.FirstOrDefault(d => d.Id == session.DeviceId) is { } d && _host.Allows(d, scope))
+                await session.SendAsync(message);
+    }
+
+    internal async Task CloseSessionsAsync(string deviceId)
+    {
+        foreach (var s in Sessions.Where(s => s.DeviceId == deviceId)) await CloseAsync(s);
+    }
+
+    static async Task CloseAsync(HubSession session)
+    {
+        try
+        {
+            if (session.Socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
+                await session.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
+            // A phone that never answers the close must not stay listed as connected.
+            session.Socket.Abort();
+        }
+        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException) { }
+    }
+
+    static string? Text(JsonNode? node) => node is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+
+    static async Task<JsonNode?> ReadJsonAsync(HttpListenerContext ctx)
+    {
+        try { return await JsonNode.ParseAsync(ctx.Request.InputStream); }
+        catch (JsonException) { return null; }
+    }
+
+    static async Task WriteJsonAsync(HttpListenerContext ctx, JsonNode? body)
+    {
+        var bytes = Encoding.UTF8.GetBytes(body?.ToJsonString() ?? "null");
+        ctx.Response.ContentType = "application/json; charset=utf-8";
+        ctx.Response.ContentLength64 = bytes.Length;
+        await ctx.Response.OutputStream.WriteAsync(bytes);
+    }
+}
