@@ -8,6 +8,9 @@ using LorreRa.Core.Server;
 using ObriTix.Services;
 using Xunit;
 
+// Loc is one shared instance: a test that switches the language must not re-label another test.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ObriTix.Tests;
 
 /// <summary>A hub on a free loopback port and a temporary data folder, with a phone's HTTP client.</summary>
