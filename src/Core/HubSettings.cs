@@ -46,8 +46,10 @@ public sealed class HubSettings
         if (!on) d.Disabled.Add(scope);
     });
 
+    // A Linux desktop without a Documents folder of its own answers "" for MyDocuments.
     public static string DefaultReceiveDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OBRITIX");
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments) is [_, ..] documents ? documents
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"), "OBRITIX");
 
     public string ReceiveDirectory => _data.ReceiveDirectory ?? DefaultReceiveDirectory;
     public bool IsDefaultReceiveDirectory => _data.ReceiveDirectory is null;

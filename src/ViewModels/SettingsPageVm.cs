@@ -48,8 +48,11 @@ public sealed partial class SettingsPageVm : ObservableObject
     public LanguageOption SelectedLanguage
     {
         get => Languages.FirstOrDefault(l => l.Code == Language);
-        set { if (value is not null && value.Code != Language) ChooseLanguage(value.Code); }
+        set { if (value is not null && value.Code != Language && !_relabeling) ChooseLanguage(value.Code); }
     }
+
+    // Re-labelling swaps the ComboBox's items, and it pushes its old choice back while it does.
+    private bool _relabeling;
 
     public string VersionText =>
         Loc.T("Settings.About", Assembly.GetEntryAssembly()?.GetName().Version?.ToString(3) ?? "0.1.0");
@@ -205,7 +208,9 @@ public sealed partial class SettingsPageVm : ObservableObject
         _svc.Settings.SetLanguage(code);
         Loc.Instance.Use(code);
         // Every text computed from the language is re-raised so the page re-labels at once.
+        _relabeling = true;
         OnPropertyChanged(nameof(Languages));
+        _relabeling = false;
         OnPropertyChanged(nameof(AccessibilityText));
         OnPropertyChanged(nameof(ScreenText));
         OnPropertyChanged(nameof(SelectedLanguage));
