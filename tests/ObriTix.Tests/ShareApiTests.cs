@@ -76,8 +76,8 @@ public sealed class ShareApiTests
     {
         await using var hub = new TestHub();
         var (phone, _) = await hub.PhoneAsync("share");
-        var progress = new List<TransferInfo>();
-        hub.Host.Files.Progress += progress.Add;
+        var progress = new System.Collections.Concurrent.ConcurrentQueue<TransferInfo>();
+        hub.Host.Files.Progress += progress.Enqueue;
         var vm = new SharePageVm(hub.Svc, new FakeUi(), a => a());
         var path = Path.Combine(hub.Dir, "notes.txt");
         File.WriteAllText(path, "abc");
@@ -86,7 +86,8 @@ public sealed class ShareApiTests
         var id = Assert.Single(hub.Host.Share.History).Id;
 
         Assert.Equal("abc", await phone.GetStringAsync($"share/file/{id}"));
-        Assert.Contains(progress, p => p.Direction == TransferDirection.Send && p.Finished);
+        // The phone has every byte a moment before the hub's copy reports that it finished.
+        await TestHub.WaitUntil(() => progress.Any(p => p.Direction == TransferDirection.Send && p.Finished));
         await vm.SendFileAsync(Path.Combine(hub.Dir, "gone.txt"));
         Assert.Equal("The file was not found", vm.Problem);
     }
