@@ -14,6 +14,7 @@ public sealed class HubSession(string deviceId, WebSocket socket)
 
     public string DeviceId { get; } = deviceId;
     internal WebSocket Socket { get; } = socket;
+    internal TaskCompletionSource Ended { get; } = new();
 
     // A WebSocket takes one send at a time; a share broadcast can meet the hello.
     internal async Task SendAsync(JsonObject message)
@@ -61,7 +62,11 @@ public sealed class HubServer
     internal async Task StopAsync()
     {
         _stop.Cancel();
-        foreach (var s in Sessions) await CloseAsync(s);
+        var open = Sessions;
+        foreach (var s in open) await CloseAsync(s);
+        // Each session writes its last-seen time as it ends; that lands before the hub is gone.
+        try { await Task.WhenAll(open.Select(s => s.Ended.Task)).WaitAsync(TimeSpan.FromSeconds(2)); }
+        catch (TimeoutException) { }
         _listener.Close();
     }
 
@@ -188,6 +193,7 @@ public sealed class HubServer
             _host.Devices.Seen(device.Id);
             await CloseAsync(session);
             SessionsChanged?.Invoke(this, EventArgs.Empty);
+            session.Ended.TrySetResult();
         }
     }
 
