@@ -13,7 +13,7 @@ public sealed class HubServices : IAsyncDisposable
     {
         _post = post;
         DataFolder = dataFolder ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "OBRITIX");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify), "OBRITIX");
         Directory.CreateDirectory(DataFolder);
         Settings = new HubSettings(DataFolder);
         Log = new HubLog(DataFolder);
@@ -38,7 +38,7 @@ public sealed class HubServices : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (Host is { } host) await host.StopAsync();
+        if (Host is { } host) await host.StopAsync().ConfigureAwait(false);
     }
 
     /// <summary>The download site: OBRITIX_SITE when set, else the public site.</summary>

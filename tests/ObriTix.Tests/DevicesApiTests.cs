@@ -90,6 +90,43 @@ public sealed class DevicesApiTests
         Assert.True(vm.IsEmpty);
     }
 
+    // App's Exit blocks the UI thread on the stop: nothing on the way may wait for that thread.
+    [Fact]
+    public async Task StoppingFromABlockedUiThreadEndsAndWritesTheLastSeenTime()
+    {
+        var hub = new TestHub();
+        var (_, token) = await hub.PhoneAsync("share");
+        using var socket = await hub.SessionAsync(token);
+        await TestHub.ReceiveAsync(socket);
+        var seen = hub.Host.Devices.All[0].LastSeen;
+
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedUiContext());
+            hub.Svc.DisposeAsync().AsTask().GetAwaiter().GetResult();
+        }) { IsBackground = true };
+        ui.Start();
+
+        Assert.True(ui.Join(TimeSpan.FromSeconds(10)));
+        Assert.True(new PairedDevices(hub.Dir).All[0].LastSeen > seen);
+        Directory.Delete(hub.Dir, true);
+    }
+
+    /// <summary>A UI thread's context: what is posted waits for that thread, which is blocked.</summary>
+    sealed class BlockedUiContext : SynchronizationContext
+    {
+        readonly List<(SendOrPostCallback, object?)> _queue = [];
+        public override void Post(SendOrPostCallback d, object? state) { lock (_queue) _queue.Add((d, state)); }
+    }
+
+    [Fact]
+    public async Task ATakenPortDoesNotStart()
+    {
+        await using var hub = new TestHub();
+        await using var again = new HubServices(hub.Dir, a => a());
+        Assert.False(again.Start(false, hub.Base.Port));
+    }
+
     [Fact]
     public async Task PairedDevicesAreKeptAcrossARestart()
     {

@@ -4,6 +4,9 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using LorreRa.Core.Share;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 
 namespace LorreRa.Core.Server;
 
@@ -14,7 +17,8 @@ public sealed class HubSession(string deviceId, WebSocket socket)
 
     public string DeviceId { get; } = deviceId;
     internal WebSocket Socket { get; } = socket;
-    internal TaskCompletionSource Ended { get; } = new();
+    // Stop waits on this; it must not run inside the ending session's own request.
+    internal TaskCompletionSource Ended { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     // A WebSocket takes one send at a time; a share broadcast can meet the hello.
     internal async Task SendAsync(JsonObject message)
@@ -26,21 +30,32 @@ public sealed class HubSession(string deviceId, WebSocket socket)
     }
 }
 
-/// <summary>The hub's HTTP API on the framework's own HttpListener (see README for the routes).</summary>
+/// <summary>The hub's HTTP API on Kestrel, in the process's own sockets (see README for the routes):
+/// no URL reservation or administrator rights on any OS.</summary>
 public sealed class HubServer
 {
     static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
 
     readonly HubHost _host;
-    readonly HttpListener _listener = new();
+    readonly WebApplication _app;
     readonly CancellationTokenSource _stop = new();
     readonly List<HubSession> _sessions = [];
 
     internal HubServer(HubHost host, bool lan, int port)
     {
         _host = host;
-        // "+" listens on every interface, for the phones; loopback only for this PC.
-        _listener.Prefixes.Add(lan ? $"http://+:{port}/" : $"http://127.0.0.1:{port}/");
+        var builder = WebApplication.CreateEmptyBuilder(new WebApplicationOptions());
+        builder.WebHost.UseKestrelCore().ConfigureKestrel(options =>
+        {
+            // Every interface, for the phones; loopback only for this PC.
+            if (lan) options.ListenAnyIP(port);
+            else options.Listen(IPAddress.Loopback, port);
+            // A phone's video is no web form: no size limit on what it sends.
+            options.Limits.MaxRequestBodySize = null;
+        });
+        _app = builder.Build();
+        _app.UseWebSockets();
+        _app.Run(HandleAsync);
     }
 
     public IReadOnlyList<HubSession> Sessions { get { lock (_sessions) return _sessions.ToList(); } }
@@ -49,13 +64,13 @@ public sealed class HubServer
 
     internal bool Start()
     {
-        try { _listener.Start(); }
-        catch (Exception ex) when (ex is HttpListenerException or System.Net.Sockets.SocketException)
+        try { _app.StartAsync().GetAwaiter().GetResult(); }
+        catch (IOException ex)
         {
             _host.Log.Write($"cannot listen: {ex.Message}");
+            ((IDisposable)_app).Dispose();
             return false;
         }
-        _ = AcceptLoopAsync();
         return true;
     }
 
@@ -63,25 +78,17 @@ public sealed class HubServer
     {
         _stop.Cancel();
         var open = Sessions;
-        foreach (var s in open) await CloseAsync(s);
+        // App's Exit blocks the UI thread on this stop: nothing here may continue on that thread.
+        await Task.WhenAll(open.Select(CloseAsync)).ConfigureAwait(false);
         // Each session writes its last-seen time as it ends; that lands before the hub is gone.
-        try { await Task.WhenAll(open.Select(s => s.Ended.Task)).WaitAsync(TimeSpan.FromSeconds(2)); }
+        try { await Task.WhenAll(open.Select(s => s.Ended.Task)).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
         catch (TimeoutException) { }
-        _listener.Close();
+        using (var abort = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+            await _app.StopAsync(abort.Token).ConfigureAwait(false);
+        await _app.DisposeAsync().ConfigureAwait(false);
     }
 
-    async Task AcceptLoopAsync()
-    {
-        while (!_stop.IsCancellationRequested)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => HandleAsync(ctx));
-        }
-    }
-
-    async Task HandleAsync(HttpListenerContext ctx)
+    async Task HandleAsync(HttpContext ctx)
     {
         try
         {
@@ -89,26 +96,22 @@ public sealed class HubServer
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            _host.Log.Write($"{ctx.Request.HttpMethod} {ctx.Request.Url?.AbsolutePath}: {ex.GetType().Name}: {ex.Message}");
-            try { ctx.Response.StatusCode = 500; } catch (InvalidOperationException) { /* headers already sent */ }
-        }
-        finally
-        {
-            try { ctx.Response.Close(); } catch (Exception ex) when (ex is ObjectDisposedException or HttpListenerException or InvalidOperationException) { }
+            _host.Log.Write($"{ctx.Request.Method} {ctx.Request.Path}: {ex.GetType().Name}: {ex.Message}");
+            if (!ctx.Response.HasStarted) ctx.Response.StatusCode = 500;
         }
     }
 
-    async Task RouteAsync(HttpListenerContext ctx)
+    async Task RouteAsync(HttpContext ctx)
     {
         var request = ctx.Request;
-        var parts = request.Url!.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries)
-            .Select(Uri.UnescapeDataString).ToArray();
-        var method = request.HttpMethod;
+        // Kestrel has already unescaped the path.
+        var parts = (request.Path.Value ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
+        var method = request.Method;
 
         if (method == "POST" && parts is ["pair"]) { await PairAsync(ctx); return; }
 
-        var auth = request.Headers["Authorization"];
-        var device = auth is not null && auth.StartsWith("Bearer ", StringComparison.Ordinal)
+        var auth = request.Headers.Authorization.ToString();
+        var device = auth.StartsWith("Bearer ", StringComparison.Ordinal)
             ? _host.Devices.FindByToken(auth["Bearer ".Length..].Trim()) : null;
         if (device is null) { ctx.Response.StatusCode = 401; return; }
 
@@ -133,7 +136,7 @@ public sealed class HubServer
         }
     }
 
-    async Task PairAsync(HttpListenerContext ctx)
+    async Task PairAsync(HttpContext ctx)
     {
         var body = await ReadJsonAsync(ctx);
         var name = Text(body?["name"])?.Trim();
@@ -168,10 +171,10 @@ public sealed class HubServer
         await WriteJsonAsync(ctx, new JsonObject { ["id"] = device.Id, ["token"] = deviceToken });
     }
 
-    async Task SessionAsync(HttpListenerContext ctx, PairedDevice device)
+    async Task SessionAsync(HttpContext ctx, PairedDevice device)
     {
-        if (!ctx.Request.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
-        var socket = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+        if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+        var socket = await ctx.WebSockets.AcceptWebSocketAsync();
         var session = new HubSession(device.Id, socket);
         lock (_sessions) _sessions.Add(session);
         _host.Devices.Seen(device.Id);
@@ -191,13 +194,13 @@ public sealed class HubServer
         {
             lock (_sessions) _sessions.Remove(session);
             _host.Devices.Seen(device.Id);
+            session.Ended.TrySetResult();
             await CloseAsync(session);
             SessionsChanged?.Invoke(this, EventArgs.Empty);
-            session.Ended.TrySetResult();
         }
     }
 
-    async Task ShareAsync(HttpListenerContext ctx, PairedDevice device, string method, string[] parts)
+    async Task ShareAsync(HttpContext ctx, PairedDevice device, string method, string[] parts)
     {
         var share = _host.Share;
         switch (method, parts)
@@ -211,10 +214,10 @@ public sealed class HubServer
                 else await WriteJsonAsync(ctx, JsonSerializer.SerializeToNode(message, Web));
                 return;
             case ("POST", ["share", "file"]):
-                var name = ctx.Request.QueryString["name"];
+                var name = ctx.Request.Query["name"].ToString();
                 if (string.IsNullOrWhiteSpace(name)) { ctx.Response.StatusCode = 400; return; }
-                var received = await share.ReceiveFileAsync(device.Name, name, ctx.Request.InputStream,
-                    ctx.Request.ContentLength64, _stop.Token);
+                var received = await share.ReceiveFileAsync(device.Name, name, ctx.Request.Body,
+                    ctx.Request.ContentLength ?? -1, _stop.Token);
                 await WriteJsonAsync(ctx, JsonSerializer.SerializeToNode(received, Web));
                 return;
             case ("GET", ["share", "file", var id]):
@@ -223,8 +226,8 @@ public sealed class HubServer
                 await using (var file = File.OpenRead(path))
                 {
                     ctx.Response.ContentType = "application/octet-stream";
-                    ctx.Response.ContentLength64 = file.Length;
-                    await _host.Files.CopyAsync(file, ctx.Response.OutputStream, Path.GetFileName(path),
+                    ctx.Response.ContentLength = file.Length;
+                    await _host.Files.CopyAsync(file, ctx.Response.Body, Path.GetFileName(path),
                         TransferDirection.Send, file.Length, _stop.Token);
                 }
                 return;
@@ -238,7 +241,7 @@ public sealed class HubServer
     }
 
     // Read only: nothing under /files ever writes.
-    async Task FilesAsync(HttpListenerContext ctx, string method, string[] parts)
+    async Task FilesAsync(HttpContext ctx, string method, string[] parts)
     {
         if (method != "GET") { ctx.Response.StatusCode = 405; return; }
         if (parts is ["files"])
@@ -263,8 +266,8 @@ public sealed class HubServer
         {
             await using var file = File.OpenRead(full);
             ctx.Response.ContentType = "application/octet-stream";
-            ctx.Response.ContentLength64 = file.Length;
-            await file.CopyToAsync(ctx.Response.OutputStream, _stop.Token);
+            ctx.Response.ContentLength = file.Length;
+            await file.CopyToAsync(ctx.Response.Body, _stop.Token);
         }
         else ctx.Response.StatusCode = 404;
     }
@@ -286,26 +289,30 @@ public sealed class HubServer
         try
         {
             if (session.Socket.State is WebSocketState.Open or WebSocketState.CloseReceived)
-                await session.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default);
-            // A phone that never answers the close must not stay listed as connected.
-            session.Socket.Abort();
+            {
+                await session.Socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, default).ConfigureAwait(false);
+                // The phone's answer ends its session; aborting at once could reset the close frame away.
+                await session.Ended.Task.WaitAsync(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
+            }
         }
-        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException) { }
+        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or InvalidOperationException or TimeoutException) { }
+        // A phone that never answers the close must not stay listed as connected.
+        session.Socket.Abort();
     }
 
     static string? Text(JsonNode? node) => node is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
-    static async Task<JsonNode?> ReadJsonAsync(HttpListenerContext ctx)
+    static async Task<JsonNode?> ReadJsonAsync(HttpContext ctx)
     {
-        try { return await JsonNode.ParseAsync(ctx.Request.InputStream); }
+        try { return await JsonNode.ParseAsync(ctx.Request.Body); }
         catch (JsonException) { return null; }
     }
 
-    static async Task WriteJsonAsync(HttpListenerContext ctx, JsonNode? body)
+    static async Task WriteJsonAsync(HttpContext ctx, JsonNode? body)
     {
         var bytes = Encoding.UTF8.GetBytes(body?.ToJsonString() ?? "null");
         ctx.Response.ContentType = "application/json; charset=utf-8";
-        ctx.Response.ContentLength64 = bytes.Length;
-        await ctx.Response.OutputStream.WriteAsync(bytes);
+        ctx.Response.ContentLength = bytes.Length;
+        await ctx.Response.Body.WriteAsync(bytes);
     }
 }
