@@ -1,9 +1,14 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.Versioning;
 
 namespace LorreRa.Core.Diagnostics;
 
 public enum FirewallState { Unknown, Allowed, Blocked }
+
+/// <summary>A firewall rule as the firewall's own API reports it; <paramref name="Profiles"/> is its
+/// profile bits (Domain 1, Private 2, Public 4).</summary>
+internal sealed record FirewallRule(string? Program, bool Inbound, bool Block, bool Enabled, int Profiles);
 
 /// <summary>Whether the system firewall keeps phones from reaching the hub, and the elevated fix.</summary>
 public static class FirewallCheck
@@ -13,9 +18,7 @@ public static class FirewallCheck
     public static FirewallState Check(string exePath)
     {
         if (exePath.Length == 0) return FirewallState.Unknown;
-        if (OperatingSystem.IsWindows())
-            return FromNetsh(Run("netsh", "advfirewall", "firewall", "show", "rule", "name=all", "dir=in", "verbose"),
-                GuardedProfiles(Run("netsh", "advfirewall", "show", "currentprofile")), exePath);
+        if (OperatingSystem.IsWindows()) return FromPolicy(exePath);
         if (OperatingSystem.IsMacOS())
             return FromSocketFilter(Run(MacFirewall, "--getglobalstate"), Run(MacFirewall, "--getappblocked", exePath));
         return FirewallState.Unknown; // Linux has no one firewall to ask.
@@ -64,44 +67,36 @@ public static class FirewallCheck
         return output;
     }
 
-    /// <summary>The current profiles (Domain, Private, Public) whose firewall is on, from
-    /// <c>netsh advfirewall show currentprofile</c>.</summary>
-    internal static HashSet<string> GuardedProfiles(string netsh)
+    /// <summary>Reads the rules through the firewall's COM object, which answers the same in every
+    /// display language.</summary>
+    [SupportedOSPlatform("windows")]
+    static FirewallState FromPolicy(string exePath)
     {
-        var on = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        string? profile = null;
-        foreach (var line in netsh.Split('\n').Select(l => l.Trim()))
-        {
-            if (line.EndsWith("Profile Settings:")) profile = line.Split(' ')[0];
-            else if (profile is not null && line.StartsWith("State ") && line.EndsWith(" ON")) on.Add(profile);
-        }
-        return on;
+        if (Type.GetTypeFromProgID("HNetCfg.FwPolicy2") is not { } type) return FirewallState.Unknown;
+        dynamic policy = Activator.CreateInstance(type)!;
+        var rules = new List<FirewallRule>();
+        // NET_FW_RULE_DIR_IN is 1, NET_FW_ACTION_BLOCK is 0.
+        foreach (var rule in policy.Rules)
+            rules.Add(new FirewallRule((string?)rule.ApplicationName, (int)rule.Direction == 1, (int)rule.Action == 0,
+                (bool)rule.Enabled, (int)rule.Profiles));
+        return FromRules(rules, (int)policy.CurrentProfileTypes, exePath);
     }
 
-    /// <summary>Reads the rule list of <c>netsh advfirewall firewall show rule ... verbose</c>. Block rules
-    /// win over allow rules, and only rules on a guarded profile count: Windows pairs "allow on Private"
-    /// with "block on Public". netsh speaks the system's language; output other than English finds
-    /// no rules and answers Unknown rather than a false alarm.</summary>
-    internal static FirewallState FromNetsh(string rules, IReadOnlySet<string> guarded, string exePath)
+    /// <summary>Block rules win over allow rules, and only inbound rules on a current profile count:
+    /// Windows pairs "allow on Private" with "block on Public".</summary>
+    internal static FirewallState FromRules(IEnumerable<FirewallRule> rules, int currentProfiles, string exePath)
     {
         var state = FirewallState.Unknown;
-        foreach (var rule in rules.Split("Rule Name:").Skip(1).Select(Fields))
+        foreach (var rule in rules)
         {
-            if (rule.GetValueOrDefault("Enabled") != "Yes"
-                || !string.Equals(Environment.ExpandEnvironmentVariables(rule.GetValueOrDefault("Program", "")), exePath, StringComparison.OrdinalIgnoreCase)
-                || !rule.GetValueOrDefault("Profiles", "").Split(',').Any(p => p == "Any" || guarded.Contains(p)))
+            if (!rule.Enabled || !rule.Inbound || (rule.Profiles & currentProfiles) == 0
+                || !string.Equals(Environment.ExpandEnvironmentVariables(rule.Program ?? ""), exePath, StringComparison.OrdinalIgnoreCase))
                 continue;
-            if (rule.GetValueOrDefault("Action") == "Block") return FirewallState.Blocked;
-            if (rule.GetValueOrDefault("Action") == "Allow") state = FirewallState.Allowed;
+            if (rule.Block) return FirewallState.Blocked;
+            state = FirewallState.Allowed;
         }
         return state;
     }
-
-    static Dictionary<string, string> Fields(string block) => block.Split('\n')
-        .Select(line => line.Split(':', 2))
-        .Where(kv => kv.Length == 2)
-        .DistinctBy(kv => kv[0].Trim())
-        .ToDictionary(kv => kv[0].Trim(), kv => kv[1].Trim());
 
     /// <summary>socketfilterfw: global state 0 is off, 2 blocks everything but Apple's own services.
     /// <c>--getappblocked</c> says "permitted" even for a program it has never seen.</summary>
