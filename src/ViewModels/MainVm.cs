@@ -119,6 +119,7 @@ public sealed partial class MainVm : ObservableObject
         RefreshUpdateText();
         RefreshStatus();
         Devices.Reload();
+        Share.Reload();
         OnPropertyChanged(nameof(MenuItems));
     }
 

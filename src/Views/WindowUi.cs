@@ -40,7 +40,8 @@ public sealed class WindowUi : IHubUi
         };
         bool answer = false;
         var yesButton = new Button { Content = yes, Classes = { "primary" } };
-        var noButton = new Button { Content = no };
+        // The same two labels mean a message with one button.
+        var noButton = new Button { Content = no, IsVisible = yes != no };
         yesButton.Click += (_, _) => { answer = true; dialog.Close(); };
         noButton.Click += (_, _) => dialog.Close();
         dialog.Content = new StackPanel

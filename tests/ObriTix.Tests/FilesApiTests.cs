@@ -18,6 +18,8 @@ public sealed class FilesApiTests
         var vm = new SettingsPageVm(hub.Svc, ui, _ => { }, false);
 
         await vm.AddPublishedCommand.ExecuteAsync(null);
+        ui.Picked = photos + Path.DirectorySeparatorChar;
+        await vm.AddPublishedCommand.ExecuteAsync(null);
         ui.Picked = Path.Combine(hub.Dir, "missing");
         await vm.AddPublishedCommand.ExecuteAsync(null);
 

@@ -31,17 +31,6 @@ public sealed class PublishedFoldersTests : IDisposable
         Assert.Empty(folders.All);
     }
 
-    [Fact]
-    public void KeepsFoldersAcrossInstances()
-    {
-        var first = new PublishedFolders(Data);
-        Assert.Equal(PublishResult.Added, first.Add(Pub, out var f));
-        first.Add(Pub + Path.DirectorySeparatorChar, out var again);
-        Assert.Equal(f, again);
-
-        Assert.Equal([new PublishedFolder(f!.Id, "pub", Pub)], new PublishedFolders(Data).All);
-    }
-
     [Theory]
     [InlineData("a/b.txt", "a/b.txt")]
     [InlineData("", "")]

@@ -35,7 +35,7 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void ArabicReadsRightToLeftFromItsFileWithEnglishForWhatItLacks()
+    public void ArabicReadsRightToLeftFromItsFileWithEveryEnglishKey()
     {
         // The app's builder registers the asset loader that reads Assets/Lang; a test has no window to draw.
         Avalonia.AppBuilder.Configure<Avalonia.Application>().UseStandardRuntimePlatformSubsystem()
@@ -44,7 +44,7 @@ public sealed class SettingsTests : IDisposable
 
         Assert.True(Loc.Instance.IsRightToLeft);
         Assert.Equal("مشاركة", Loc.T("Menu.Share"));
-        Assert.Equal("Open link", Loc.T("Share.OpenLink"));
+        Assert.Empty(Loc.EnglishTable.Keys.Except(Loc.Table("ar").Keys));
     }
 
     [Theory]

@@ -55,8 +55,9 @@ public sealed class ShareApiTests
         var ui = new FakeUi();
         var vm = new SharePageVm(hub.Svc, ui, a => a());
 
-        foreach (var body in new[] { "one", "two" })
-            (await phone.PostAsync("share/file?name=run.sh", new StringContent(body))).EnsureSuccessStatusCode();
+        // A name with a folder in it stays in the receive folder.
+        foreach (var (name, body) in new[] { ("run.sh", "one"), ("../run.sh", "two") })
+            (await phone.PostAsync("share/file?name=" + name, new StringContent(body))).EnsureSuccessStatusCode();
 
         var folder = hub.Svc.Settings.ReceiveDirectory;
         Assert.Equal("one", File.ReadAllText(Path.Combine(folder, "run.sh")));

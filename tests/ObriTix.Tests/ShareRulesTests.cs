@@ -40,24 +40,6 @@ public sealed class ShareRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task ReceivesAPhoneFileWithoutOverwriting()
-    {
-        File.WriteAllText(Path.Combine(_dir, "photo.jpg"), "old");
-        var files = new FileTransfers();
-        var seen = new List<TransferInfo>();
-        files.Progress += seen.Add;
-        var share = new ShareService(() => _dir, files, "pc");
-
-        var m = await share.ReceiveFileAsync("phone", "../photo.jpg", new MemoryStream([1, 2, 3]), 3);
-
-        Assert.Equal(("photo (2).jpg", 3L, "phone"), (m.FileName, m.Size, m.FromKind));
-        Assert.Equal([1, 2, 3], File.ReadAllBytes(share.GetStoredPath(m.Id)!));
-        Assert.Equal("old", File.ReadAllText(Path.Combine(_dir, "photo.jpg")));
-        Assert.True(seen[^1] is { Finished: true, Done: 3, Direction: TransferDirection.Receive });
-        Assert.Equal([m], share.History);
-    }
-
-    [Fact]
     public async Task AFailedReceiveLeavesNoFile()
     {
         var share = new ShareService(() => _dir, new FileTransfers(), "pc");
