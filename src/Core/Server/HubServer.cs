@@ -7,6 +7,8 @@ using LorreRa.Core.Share;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 namespace LorreRa.Core.Server;
 
@@ -53,6 +55,8 @@ public sealed class HubServer
             // A phone's video is no web form: no size limit on what it sends.
             options.Limits.MaxRequestBodySize = null;
         });
+        // The host would take SIGTERM and Ctrl+C for itself and stop only the server; they end the hub.
+        builder.Services.AddSingleton<IHostLifetime, HubLifetime>();
         _app = builder.Build();
         _app.UseWebSockets();
         _app.Run(HandleAsync);
@@ -315,4 +319,12 @@ public sealed class HubServer
         ctx.Response.ContentLength = bytes.Length;
         await ctx.Response.Body.WriteAsync(bytes);
     }
+}
+
+/// <summary>Leaves the process's signals to the process: the hub's server lives as long as the hub.</summary>
+sealed class HubLifetime : IHostLifetime
+{
+    public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
