@@ -91,13 +91,15 @@ public sealed class DevicesApiTests
     }
 
     // App's Exit blocks the UI thread on the stop: nothing on the way may wait for that thread.
-    [Fact]
-    public async Task StoppingFromABlockedUiThreadEndsAndWritesTheLastSeenTime()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task StoppingFromABlockedUiThreadEndsAndWritesTheLastSeenTime(bool connected)
     {
         var hub = new TestHub();
         var (_, token) = await hub.PhoneAsync("share");
-        using var socket = await hub.SessionAsync(token);
-        await TestHub.ReceiveAsync(socket);
+        using var socket = connected ? await hub.SessionAsync(token) : null;
+        if (socket is not null) await TestHub.ReceiveAsync(socket);
         var seen = hub.Host.Devices.All[0].LastSeen;
 
         var ui = new Thread(() =>
@@ -108,7 +110,7 @@ public sealed class DevicesApiTests
         ui.Start();
 
         Assert.True(ui.Join(TimeSpan.FromSeconds(10)));
-        Assert.True(new PairedDevices(hub.Dir).All[0].LastSeen > seen);
+        if (connected) Assert.True(new PairedDevices(hub.Dir).All[0].LastSeen > seen);
         Directory.Delete(hub.Dir, true);
     }
 

@@ -68,7 +68,9 @@ public sealed class HubServer
 
     internal bool Start()
     {
-        try { _app.StartAsync().GetAwaiter().GetResult(); }
+        // The host's own awaits come back to the calling thread's context, here the UI thread that
+        // waits on them: the host starts and stops on the thread pool.
+        try { Task.Run(() => _app.StartAsync()).GetAwaiter().GetResult(); }
         catch (IOException ex)
         {
             _host.Log.Write($"cannot listen: {ex.Message}");
@@ -87,9 +89,12 @@ public sealed class HubServer
         // Each session writes its last-seen time as it ends; that lands before the hub is gone.
         try { await Task.WhenAll(open.Select(s => s.Ended.Task)).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
         catch (TimeoutException) { }
-        using (var abort = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
-            await _app.StopAsync(abort.Token).ConfigureAwait(false);
-        await _app.DisposeAsync().ConfigureAwait(false);
+        await Task.Run(async () =>
+        {
+            using (var abort = new CancellationTokenSource(TimeSpan.FromSeconds(2)))
+                await _app.StopAsync(abort.Token);
+            await _app.DisposeAsync();
+        }).ConfigureAwait(false);
     }
 
     async Task HandleAsync(HttpContext ctx)
