@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 
 namespace LorreRa.Core.Diagnostics;
@@ -73,13 +74,22 @@ public static class FirewallCheck
     static FirewallState FromPolicy(string exePath)
     {
         if (Type.GetTypeFromProgID("HNetCfg.FwPolicy2") is not { } type) return FirewallState.Unknown;
-        dynamic policy = Activator.CreateInstance(type)!;
         var rules = new List<FirewallRule>();
-        // NET_FW_RULE_DIR_IN is 1, NET_FW_ACTION_BLOCK is 0.
-        foreach (var rule in policy.Rules)
-            rules.Add(new FirewallRule((string?)rule.ApplicationName, (int)rule.Direction == 1, (int)rule.Action == 0,
-                (bool)rule.Enabled, (int)rule.Profiles));
-        return FromRules(rules, (int)policy.CurrentProfileTypes, exePath);
+        int current;
+        try
+        {
+            dynamic policy = Activator.CreateInstance(type)!;
+            // NET_FW_RULE_DIR_IN is 1, NET_FW_ACTION_BLOCK is 0.
+            foreach (var rule in policy.Rules)
+                rules.Add(new FirewallRule((string?)rule.ApplicationName, (int)rule.Direction == 1, (int)rule.Action == 0,
+                    (bool)rule.Enabled, (int)rule.Profiles));
+            current = (int)policy.CurrentProfileTypes;
+        }
+        catch (COMException)
+        {
+            return FirewallState.Unknown; // The firewall service is stopped or the policy refuses the query.
+        }
+        return FromRules(rules, current, exePath);
     }
 
     /// <summary>Block rules win over allow rules, and only inbound rules on a current profile count:
