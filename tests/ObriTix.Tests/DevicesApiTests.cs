@@ -117,8 +117,7 @@ public sealed class DevicesApiTests
     /// <summary>A UI thread's context: what is posted waits for that thread, which is blocked.</summary>
     sealed class BlockedUiContext : SynchronizationContext
     {
-        readonly List<(SendOrPostCallback, object?)> _queue = [];
-        public override void Post(SendOrPostCallback d, object? state) { lock (_queue) _queue.Add((d, state)); }
+        public override void Post(SendOrPostCallback d, object? state) { } // Its thread never gets to run it.
     }
 
     [Fact]
