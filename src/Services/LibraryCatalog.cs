@@ -66,9 +66,9 @@ public static class LibraryCatalog
             var json = await http.GetStringAsync(new Uri(site, "/library/apps.json"), ct).ConfigureAwait(false);
             return Parse(json, site);
         }
-        // No network, a site that is down, or one not up yet: the library opens with
-        // everything still showing "coming soon" instead of not opening at all.
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        // No network, a site that is down, one not up yet, or a file with a field that isn't
+        // text: the library opens with everything still showing "coming soon" instead of not opening at all.
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or InvalidOperationException)
         {
             return Empty();
         }

@@ -231,7 +231,9 @@ public sealed partial class SettingsPageVm : ObservableObject
         try { AutoStart.Set(value); }
         catch (Exception e) when (e is System.Security.SecurityException or UnauthorizedAccessException)
         {
-            // Policy or permissions refused the change; the toggle is left as it is.
+            // Policy or permissions refused the change; the toggle goes back to what is in force,
+            // set back once the switch has finished writing, as a switch ignores changes made while it writes.
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => { _startWithWindows = !value; OnPropertyChanged(nameof(StartWithWindows)); });
         }
     }
 

@@ -11,7 +11,7 @@ public class LibraryTests
 {
     // Like stubs/site/library/apps.json; telmerel-wifi is left out on purpose.
     const string Feed = """
-        [{"id":"obritix","status":"available","version":"0.2.0","detailUrl":"/obritix/"},
+        [{"id":"obritix","status":"available","version":"0.2.0","detailUrl":"https://example.org/obritix/"},
          {"id":"telmerel-remote","status":"available","stores":{"ios":"https://a.example/r","android":"https://p.example/r"}},
          {"id":"telmerel-explorer","status":"available","stores":{"android":"https://p.example/e"}},
          {"id":"telmerel-player","status":"soon","stores":{"ios":"https://a.example/p"}}]
@@ -72,5 +72,12 @@ public class LibraryTests
         using var http = new HttpClient();
         Assert.Equal("0.2.0", (await UpdateCheck.NewerAsync(http, site, new Version(0, 1, 0)))?.Text);
         Assert.Null(await UpdateCheck.NewerAsync(http, site, new Version(0, 2, 0)));
+
+        // The banner's button opens the release's page.
+        var ui = new FakeUi();
+        var main = new MainVm(new HubServices(Directory.CreateTempSubdirectory().FullName, a => a()), ui, a => a(), _ => { }, false);
+        await main.CheckForUpdateAsync(http, site);
+        main.OpenUpdateCommand.Execute(null);
+        Assert.Equal(["https://example.org/obritix/"], ui.Opened);
     }
 }
