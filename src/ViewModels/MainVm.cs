@@ -19,7 +19,7 @@ public sealed partial class MainVm : ObservableObject
     public DevicesPageVm Devices { get; }
     public LibraryPageVm Library { get; }
 
-    HubRelease? _release;   // 有新版时记下来，横幅文案跟着选中语言现取
+    HubRelease? _release;   // kept while a newer version is out; the banner text is built in the chosen language each time
     [ObservableProperty] bool _updateAvailable;
     [ObservableProperty] string _updateText = "";
 
@@ -46,14 +46,14 @@ public sealed partial class MainVm : ObservableObject
         if (svc.Host is { } host)
             host.Server.SessionsChanged += (_, _) => _post(RefreshStatus);
 
-        // AOT 没有反射绑定：窗口拼好之后换语言只推这一条，菜单文案由 MenuItems 重算。
+        // No reflection binding under AOT: once the window is built, a language change raises only this one, and MenuItems rebuilds the menu texts.
         Loc.Instance.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == "Item[]") RefreshTexts();
         };
         RefreshTexts();
 
-        // Mac 权限轮询：首次 1s 后查，之后每 4s 一次；权限齐了就撤掉修复提示。
+        // Mac permission polling: first after 1 s, then every 4 s; once both are granted the fix banner goes away.
         if (OperatingSystem.IsMacOS())
             _permissionTimer = new Timer(_ => CheckMacPermissions(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(4));
     }
@@ -92,7 +92,7 @@ public sealed partial class MainVm : ObservableObject
     }
 
     /// <summary>
-    /// 有新版才亮横幅；没有比现在更新的版本 → 什么都不做。
+    /// Lights the banner only for a newer version; when none is newer than this one, does nothing.
     /// </summary>
     public async Task CheckForUpdateAsync(HttpClient http, Uri site)
     {
@@ -123,7 +123,7 @@ public sealed partial class MainVm : ObservableObject
         OnPropertyChanged(nameof(MenuItems));
     }
 
-    /// <summary>侧栏菜单：固定四项，文案按当前语言现取。</summary>
+    /// <summary>The drawer menu: four fixed items, labelled in the current language each time.</summary>
     public IReadOnlyList<MenuItem> MenuItems =>
         new[] { new MenuItem("share", Loc.T("Menu.Share"), "💬"), new MenuItem("devices", Loc.T("Menu.Devices"), "📱"), new MenuItem("library", Loc.T("Menu.Library"), "🐾"), new MenuItem("settings", Loc.T("Menu.Settings"), "⚙") };
 
@@ -182,11 +182,11 @@ public sealed partial class FeatureVm : ObservableObject
     [ObservableProperty] bool _isOn;
     partial void OnIsOnChanged(bool value) => _settings.SetEnabled(Scope, value);
 
-    /// 换语言时刷新名字和说明（AOT 下不能靠反射绑定感知）。
+    /// Re-raises the name and note when the language changes (reflection binding can't notice it under AOT).
     public void RefreshTexts() { OnPropertyChanged(nameof(Name)); OnPropertyChanged(nameof(Note)); }
 }
 
-/// 皮肤列表里的一项：按卡片现算三种色。
+/// One item of the theme list: the card's three colours, worked out for it.
 public sealed class ThemeVm
 {
     public ThemeVm(HubThemeSpec spec, bool systemDark)
@@ -206,5 +206,5 @@ public sealed class ThemeVm
     public IBrush Surface { get; }
 }
 
-/// 语言下拉的两列：Code 存进设置，Name 显示。
+/// The language drop-down's two columns: Code is stored in the settings, Name is shown.
 public sealed record LanguageOption(string Code, string Name);

@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace ObriTix.Views;
 
-/// <summary>Pestaña de configuración: idioma, funciones, carpetas publicadas, recepción, cortafuegos, permisos, arranque y tema.</summary>
+/// <summary>The settings page: language, features, published folders, receiving, firewall, permissions, start-up and theme.</summary>
 public partial class SettingsPage : UserControl
 {
     public SettingsPage()
