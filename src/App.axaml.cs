@@ -62,14 +62,15 @@ public partial class App : Application
 
         var window = _window = new MainWindow();
         var ui = new WindowUi(window);
-        window.DataContext = new MainVm(services, ui,
+        var vm = new MainVm(services, ui,
             post: a => Dispatcher.UIThread.Post(a),
             applyTheme: id => { _themeId = id; ThemeApplier.Apply(this, id); },
             systemDark: ThemeApplier.SystemIsDark(this));
+        window.DataContext = vm;
 
-        var http = new HttpClient { Timeout = System.TimeSpan.FromSeconds(15) };
-        (window.DataContext as MainVm)!.Library.LoadAsync(http, HubServices.SiteOrigin);
-        (window.DataContext as MainVm)!.CheckForUpdateAsync(http, HubServices.SiteOrigin);
+        var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
+        vm.Library.LoadAsync(http, HubServices.SiteOrigin);
+        vm.CheckForUpdateAsync(http, HubServices.SiteOrigin);
 
         SetUpTray(desktop, window);
 
@@ -118,7 +119,7 @@ public partial class App : Application
 
     void SetUpTray(IClassicDesktopStyleApplicationLifetime desktop, MainWindow window)
     {
-        using var stream = AssetLoader.Open(new System.Uri("avares://ObriTix/app.ico"));
+        using var stream = AssetLoader.Open(new Uri("avares://ObriTix/app.ico"));
         var open = new NativeMenuItem(Loc.T("Tray.Open"));
         open.Click += (_, _) => ShowWindow(window);
         var exit = new NativeMenuItem(Loc.T("Tray.Exit"));

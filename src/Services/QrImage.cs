@@ -11,16 +11,14 @@ public static class QrImage
     /// <summary>The PNG bytes of the code.</summary>
     public static byte[] Png(string text, int pixelsPerModule = 8)
     {
-        using var gen = new QRCoder.QRCodeGenerator();
-        using var data = gen.CreateQrCode(text, QRCoder.QRCodeGenerator.ECCLevel.M);
-        var png = new PngByteQRCode(data);
-        return png.GetGraphic(pixelsPerModule);
+        using var gen = new QRCodeGenerator();
+        using var data = gen.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
+        return new PngByteQRCode(data).GetGraphic(pixelsPerModule);
     }
 
     public static Bitmap Bitmap(string text, int pixelsPerModule = 8)
     {
-        var bytes = Png(text, pixelsPerModule);
-        using var stream = new MemoryStream(bytes);
+        using var stream = new MemoryStream(Png(text, pixelsPerModule));
         return new Bitmap(stream);
     }
 }

@@ -63,11 +63,11 @@ public sealed partial class MainVm : ObservableObject
         try
         {
             var bridge = MacBridge.Shared(_svc.Log.Write);
-            var r = bridge.Call("permissions", new System.Text.Json.Nodes.JsonObject { ["prompt"] = false }, 5000);
-            if (r is null) return;
+            var status = bridge.Call("permissions", new System.Text.Json.Nodes.JsonObject { ["prompt"] = false }, 5000);
+            if (status is null) return;
 
-            var accessibility = r["accessibility"]?.GetValue<bool>() ?? false;
-            var screen = r["screen"]?.GetValue<bool>() ?? false;
+            var accessibility = status["accessibility"]?.GetValue<bool>() ?? false;
+            var screen = status["screen"]?.GetValue<bool>() ?? false;
             _post(() =>
             {
                 Settings.AccessibilityOk = accessibility;
@@ -108,7 +108,7 @@ public sealed partial class MainVm : ObservableObject
 
     void RefreshUpdateText()
     {
-        if (_release is { } r) UpdateText = Loc.T("Update.Banner", r.Text, UpdateCheck.Current().ToString(3));
+        if (_release is { } release) UpdateText = Loc.T("Update.Banner", release.Text, UpdateCheck.Current().ToString(3));
     }
 
     [RelayCommand] void OpenUpdate() => _ui.OpenUrl(_release?.DetailUrl ?? HubServices.SiteOrigin.AbsoluteUri);
@@ -192,10 +192,10 @@ public sealed class ThemeVm
     public ThemeVm(HubThemeSpec spec, bool systemDark)
     {
         Spec = spec;
-        var c = HubThemes.Colors(spec, systemDark);
-        Background = new Avalonia.Media.SolidColorBrush(c.Background);
-        Primary = new Avalonia.Media.SolidColorBrush(c.Primary);
-        Surface = new Avalonia.Media.SolidColorBrush(c.Surface);
+        var colors = HubThemes.Colors(spec, systemDark);
+        Background = new SolidColorBrush(colors.Background);
+        Primary = new SolidColorBrush(colors.Primary);
+        Surface = new SolidColorBrush(colors.Surface);
     }
 
     public HubThemeSpec Spec { get; }

@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using ObriTix.Services;
 using ObriTix.ViewModels;
 
 namespace ObriTix.Views;
@@ -17,9 +18,9 @@ public partial class MainWindow : Window
         InitializeComponent();
 
         // Mirror the whole chrome when the language direction changes.
-        ObriTix.Services.Loc.Instance.PropertyChanged += (_, e) =>
+        Loc.Instance.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(ObriTix.Services.Loc.IsRightToLeft))
+            if (e.PropertyName == nameof(Loc.IsRightToLeft))
                 ApplyDirection();
         };
         ApplyDirection();
@@ -58,7 +59,7 @@ public partial class MainWindow : Window
     /// <summary>Flip the whole chrome to match the language direction.</summary>
     private void ApplyDirection()
     {
-        FlowDirection = ObriTix.Services.Loc.Instance.IsRightToLeft
+        FlowDirection = Loc.Instance.IsRightToLeft
             ? FlowDirection.RightToLeft
             : FlowDirection.LeftToRight;
     }

@@ -40,7 +40,7 @@ public partial class SharePage : UserControl
     private async void OnDrop(object? sender, DragEventArgs e)
     {
         if (_vm == null || !e.Data.Contains(DataFormats.Files)) return;
-        foreach (var item in e.Data.GetFiles() ?? Array.Empty<Avalonia.Platform.Storage.IStorageItem>())
+        foreach (var item in e.Data.GetFiles() ?? Array.Empty<IStorageItem>())
         {
             var path = item.TryGetLocalPath();
             if (path != null) await _vm.SendFileAsync(path);
